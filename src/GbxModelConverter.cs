@@ -119,7 +119,7 @@ namespace GbxModelConversionLib
                 str = Encoding.ASCII.GetString(reader2.ReadBytes(32));
                 // Names are 32-byte fields cut at the first zero byte, so a name needs a zero byte
                 // inside its 32 bytes.
-                str = str.Remove(str.IndexOf(Functions.Chr(0)), 32 - str.IndexOf(Functions.Chr(0)));
+                str = str.Remove(str.IndexOf(Functions.Chr(0), StringComparison.Ordinal), 32 - str.IndexOf(Functions.Chr(0), StringComparison.Ordinal));
 
                 Markers[i] = new Marker();
                 Markers[i].Name = str;
@@ -170,7 +170,7 @@ namespace GbxModelConversionLib
                 string str;
 
                 str = Encoding.ASCII.GetString(reader2.ReadBytes(32));
-                str = str.Remove(str.IndexOf(Functions.Chr(0)), 32 - str.IndexOf(Functions.Chr(0)));
+                str = str.Remove(str.IndexOf(Functions.Chr(0), StringComparison.Ordinal), 32 - str.IndexOf(Functions.Chr(0), StringComparison.Ordinal));
 
                 Nodes[i] = new Node();
 
@@ -222,7 +222,7 @@ namespace GbxModelConversionLib
                 string str;
 
                 str = Encoding.ASCII.GetString(reader2.ReadBytes(32));
-                str = str.Remove(str.IndexOf(Functions.Chr(0)), 32 - str.IndexOf(Functions.Chr(0)));
+                str = str.Remove(str.IndexOf(Functions.Chr(0), StringComparison.Ordinal), 32 - str.IndexOf(Functions.Chr(0), StringComparison.Ordinal));
                 Regions[i].Name = str;
 
                 reader.Seek(32, SeekOrigin.Current);
@@ -245,7 +245,7 @@ namespace GbxModelConversionLib
                     string str;
 
                     str = Encoding.ASCII.GetString(reader2.ReadBytes(32));
-                    str = str.Remove(str.IndexOf(Functions.Chr(0)), 32 - str.IndexOf(Functions.Chr(0)));
+                    str = str.Remove(str.IndexOf(Functions.Chr(0), StringComparison.Ordinal), 32 - str.IndexOf(Functions.Chr(0), StringComparison.Ordinal));
                     Regions[i].Permutations[i2].Name = str;
 
                     reader.Seek(32, SeekOrigin.Current);
@@ -279,7 +279,7 @@ namespace GbxModelConversionLib
                         string str;
 
                         str = Encoding.ASCII.GetString(reader2.ReadBytes(32));
-                        str = str.Remove(str.IndexOf(Functions.Chr(0)), 32 - str.IndexOf(Functions.Chr(0)));
+                        str = str.Remove(str.IndexOf(Functions.Chr(0), StringComparison.Ordinal), 32 - str.IndexOf(Functions.Chr(0), StringComparison.Ordinal));
                         marker.Name = str;
 
                         // Each region marker is 80 bytes: a 32-byte name, 2 + 2 for the node index
@@ -310,6 +310,17 @@ namespace GbxModelConversionLib
             // bytes.
             Geometries = new Geometry[(int)CheckCount(totalGeometriesCount, 48)];
 
+            for (int i = 0; i < totalGeometriesCount; i++)
+            {
+                Geometries[i] = new Geometry();
+
+                reader.Seek(36, SeekOrigin.Current);
+
+                Geometries[i].Parts = new Geometry.Part[CheckCount(Functions.UIntEndianFlip(reader2.ReadUInt32()), 0x84)];
+
+                reader.Seek(8, SeekOrigin.Current);
+            }
+
             //geos
             foreach (Region region in Regions)
             {
@@ -321,17 +332,6 @@ namespace GbxModelConversionLib
                     p.Geometries[3] = Geometries[p.GeometryIndexes[3]];
                     p.Geometries[4] = Geometries[p.GeometryIndexes[4]];
                 }
-            }
-
-            for (int i = 0; i < totalGeometriesCount; i++)
-            {
-                Geometries[i] = new Geometry();
-
-                reader.Seek(36, SeekOrigin.Current);
-
-                Geometries[i].Parts = new Geometry.Part[CheckCount(Functions.UIntEndianFlip(reader2.ReadUInt32()), 0x84)];
-
-                reader.Seek(8, SeekOrigin.Current);
             }
 
             position += (int)totalGeometriesCount * 48;
@@ -714,7 +714,7 @@ namespace GbxModelConversionLib
                     {
                         // The digits already present count toward the exponent. The first digit
                         // sits before the point, hence the -1.
-                        shifting -= num.Length - 1;
+                        shifting -= num.Replace("-", "").Length - 1;
 
                         for (int i = 0; i < shifting; i++)
                         {

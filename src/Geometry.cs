@@ -1,6 +1,6 @@
 namespace GbxModelConversionLib
 {
-    public class Geometry
+    public partial class Geometry
     {
         public Part[] Parts;
 

@@ -3,7 +3,7 @@ namespace GbxModelConversionLib
     /// <summary>
     /// A node position that starts relative to the parent and becomes absolute once loaded.
     /// </summary>
-    public class Node
+    public partial class Node
     {
         public string Name;
         /// <summary>

@@ -5,7 +5,7 @@ namespace GbxModelConversionLib
     /// <summary>
     /// A decoded full vertex. U and V are already scaled by the model's UV factors.
     /// </summary>
-    public class Vertex
+    public partial class Vertex
     {
         public float X;
         public float Y;
@@ -30,17 +30,6 @@ namespace GbxModelConversionLib
 					Y.ToString(), 
 					" ", 
 					Z.ToString()	};
-
-            return String.Concat(writeText);
-        }
-        public string GetNormals()
-        {
-            string[] writeText = new string[6] {	"vn ",
-					I.ToString(), 
-					" ", 
-					J.ToString(),
-					" ", 
-					K.ToString()	};
 
             return String.Concat(writeText);
         }
