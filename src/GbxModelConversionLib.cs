@@ -10,8 +10,8 @@ namespace GbxModelConversionLib
         public string GetNormals()
         {   
             // Only the normal components go through ExpandPoint; position and texture values are
-            // written with the plain current-culture ToString().
-            frmString = "vn " + GbxModelConverter.Functions.ExpandPoint(this.I.ToString()) + " " + GbxModelConverter.Functions.ExpandPoint(this.J.ToString()) + " " + GbxModelConverter.Functions.ExpandPoint(this.K.ToString());
+            // written with the plain invariant-culture ToString().
+            frmString = "vn " + GbxModelConverter.Functions.ExpandPoint(this.I.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.J.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.K.ToString(System.Globalization.CultureInfo.InvariantCulture));
             return frmString;
         }
     }

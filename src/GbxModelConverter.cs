@@ -3,6 +3,7 @@ using System.IO;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Collections;
+using System.Globalization;
 
 namespace GbxModelConversionLib
 {
@@ -326,11 +327,11 @@ namespace GbxModelConversionLib
             {
                 foreach (Region.Permutation p in region.Permutations)
                 {
-                    p.Geometries[0] = Geometries[p.GeometryIndexes[0]];
-                    p.Geometries[1] = Geometries[p.GeometryIndexes[1]];
-                    p.Geometries[2] = Geometries[p.GeometryIndexes[2]];
-                    p.Geometries[3] = Geometries[p.GeometryIndexes[3]];
-                    p.Geometries[4] = Geometries[p.GeometryIndexes[4]];
+                    p.Geometries[0] = p.GeometryIndexes[0] == -1 ? null : Geometries[p.GeometryIndexes[0]];
+                    p.Geometries[1] = p.GeometryIndexes[1] == -1 ? null : Geometries[p.GeometryIndexes[1]];
+                    p.Geometries[2] = p.GeometryIndexes[2] == -1 ? null : Geometries[p.GeometryIndexes[2]];
+                    p.Geometries[3] = p.GeometryIndexes[3] == -1 ? null : Geometries[p.GeometryIndexes[3]];
+                    p.Geometries[4] = p.GeometryIndexes[4] == -1 ? null : Geometries[p.GeometryIndexes[4]];
                 }
             }
 
@@ -425,9 +426,10 @@ namespace GbxModelConversionLib
                     reader.Seek((int)(part.CompressedVertsCount * 32), SeekOrigin.Current);
 
                     // Indexes are stored as triples of shorts that together form one strip. A -1
-                    // ends the strip early. Only the triple that holds the -1 is consumed, and the
-                    // remaining stored triples are not read.
+                    // ends the strip early. The stored triples after the one that holds the -1
+                    // are skipped.
                     part.Indexes = new int[CheckCount(part.TrianglesCount, 6) * 3];
+                    long indexStart = reader.Position;
                     int index = 0;
                     for (int i3 = 0; i3 < part.TrianglesCount; i3++)
                     {
@@ -442,6 +444,7 @@ namespace GbxModelConversionLib
                         index += 3;
                     }
                     part.RealIndexCount = index;
+                    reader.Seek(indexStart + part.TrianglesCount * 6, SeekOrigin.Begin);
                 }
             }
 
@@ -534,6 +537,8 @@ namespace GbxModelConversionLib
             Geometry geo;
             foreach (int g in gIndex)
             {
+                if (g == -1)
+                    continue;
                 geo = Geometries[g];
                 
                 for (int i = 0; i < geo.Parts.Length; i++)
@@ -546,6 +551,8 @@ namespace GbxModelConversionLib
             }
             foreach (int g in gIndex)
             {
+                if (g == -1)
+                    continue;
                 geo = Geometries[g];
                 
                 for (int i = 0; i < geo.Parts.Length; i++)
@@ -558,6 +565,8 @@ namespace GbxModelConversionLib
             }
             foreach (int g in gIndex)
             {
+                if (g == -1)
+                    continue;
                 geo = Geometries[g];
 
                 for (int i = 0; i < geo.Parts.Length; i++)
@@ -577,6 +586,8 @@ namespace GbxModelConversionLib
             int count = 1;
             foreach (int g in gIndex)
             {
+                if (g == -1)
+                    continue;
                 geo = Geometries[g];
 
                 writer.WriteLine("g object_" + g.ToString());
@@ -656,9 +667,9 @@ namespace GbxModelConversionLib
                 writer.WriteLine(node.Name);
                 // The cast to Int16 writes a root parent's 65535 as -1.
                 writer.WriteLine((Int16)node.ParentNodeIndex);
-                wtext = node.X.ToString() + "\t" + node.Y.ToString() + "\t" + node.Z.ToString();
+                wtext = node.X.ToString(CultureInfo.InvariantCulture) + "\t" + node.Y.ToString(CultureInfo.InvariantCulture) + "\t" + node.Z.ToString(CultureInfo.InvariantCulture);
                 writer.WriteLine(wtext);
-                wtext = node.I.ToString() + "\t" + node.J.ToString() + "\t" + node.K.ToString() + "\t" + node.W.ToString();
+                wtext = node.I.ToString(CultureInfo.InvariantCulture) + "\t" + node.J.ToString(CultureInfo.InvariantCulture) + "\t" + node.K.ToString(CultureInfo.InvariantCulture) + "\t" + node.W.ToString(CultureInfo.InvariantCulture);
                 writer.WriteLine(wtext);
             }
 
@@ -667,9 +678,9 @@ namespace GbxModelConversionLib
             {
                 writer.WriteLine(item.Name);
                 writer.WriteLine((Int16)item.NodeIndex);
-                wtext = item.X.ToString() + "\t" + item.Y.ToString() + "\t" + item.Z.ToString();
+                wtext = item.X.ToString(CultureInfo.InvariantCulture) + "\t" + item.Y.ToString(CultureInfo.InvariantCulture) + "\t" + item.Z.ToString(CultureInfo.InvariantCulture);
                 writer.WriteLine(wtext);
-                wtext = item.I.ToString() + "\t" + item.J.ToString() + "\t" + item.K.ToString() + "\t" + item.W.ToString();
+                wtext = item.I.ToString(CultureInfo.InvariantCulture) + "\t" + item.J.ToString(CultureInfo.InvariantCulture) + "\t" + item.K.ToString(CultureInfo.InvariantCulture) + "\t" + item.W.ToString(CultureInfo.InvariantCulture);
                 writer.WriteLine(wtext);
             }
 
@@ -730,10 +741,10 @@ namespace GbxModelConversionLib
                 if (num != num.Replace("e", ""))
                 {
                     string[] split = num.Split('e');
-                    return Convert.ToDouble(split[0]) * Math.Pow(Convert.ToDouble(10), Convert.ToDouble(split[1]));
+                    return Convert.ToDouble(split[0], CultureInfo.InvariantCulture) * Math.Pow(Convert.ToDouble(10), Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 }
                 else
-                    return Convert.ToDouble(num);
+                    return Convert.ToDouble(num, CultureInfo.InvariantCulture);
             }
 
             /// <summary>

@@ -25,7 +25,8 @@ namespace GbxModelConversionLib
         {
             public string Name;
             /// <summary>
-            /// Index 0 to 4 is the detail level. A stored 0xFFFF is read as -1.
+            /// Index 0 to 4 is the detail level. A stored 0xFFFF is read as -1, and that level's
+            /// Geometries entry is null.
             /// </summary>
             public int[] GeometryIndexes = new int[5];
             public Geometry[] Geometries = new Geometry[5];

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 namespace GbxModelConversionLib
 {
@@ -19,17 +20,16 @@ namespace GbxModelConversionLib
         public float V;
 
         /// <summary>
-        /// Uses the current culture's number format, so some cultures write a decimal comma into
-        /// the OBJ line.
+        /// Uses the invariant number format, so the OBJ line always has a decimal point.
         /// </summary>
         public string GetTranslation()
         {
             string[] writeText = new string[6] {	"v ",
-					X.ToString(), 
+					X.ToString(CultureInfo.InvariantCulture), 
 					" ", 
-					Y.ToString(), 
+					Y.ToString(CultureInfo.InvariantCulture), 
 					" ", 
-					Z.ToString()	};
+					Z.ToString(CultureInfo.InvariantCulture)	};
 
             return String.Concat(writeText);
         }
@@ -39,9 +39,9 @@ namespace GbxModelConversionLib
         public string GetTextureVerts()
         {
             string[] writeText = new string[4] {	"vt ",
-					U.ToString(), 
+					U.ToString(CultureInfo.InvariantCulture), 
 					" ", 
-					V.ToString()	};
+					V.ToString(CultureInfo.InvariantCulture)	};
 
             return String.Concat(writeText);
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Text;
 using GbxModelConversionLib;
@@ -10,6 +11,12 @@ namespace GbxModelConversionLib.Tests
     {
         byte[] data = new byte[4096];
         int pos;
+
+        // Every test runs under a culture whose decimal separator is a comma.
+        public GbxModelConverterTests()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        }
 
         void Ints(params int[] values)
         {
@@ -36,12 +43,13 @@ namespace GbxModelConversionLib.Tests
         {
             for (int i = 0; i < count; i++)
             {
-                Floats(i, 0, 0); pos += 12; Floats(0, 0.00001f, 1); pos += 12; Floats(0.75f, 0.25f); pos += 12;
+                Floats(i, 0, 0); pos += 12; Floats(0, 0.00001f, 0.5f); pos += 12; Floats(0.75f, 0.25f); pos += 12;
             }
         }
 
         // Two nodes, a model marker, regions "body" (base, damaged) and "head" (base), and two
-        // geometries: geometry 0 has two parts (4 verts with one compressed, then 3), geometry 1 one.
+        // geometries: geometry 0 has two parts (4 verts with one compressed and a strip that ends a
+        // triple early, then 3), geometry 1 one. "damaged" has no geometry at detail level 4.
         GbxModelConverter Load(int nodeCount = 2, short childParent = 0)
         {
             pos = 0x70; Floats(2, 1);
@@ -52,18 +60,18 @@ namespace GbxModelConversionLib.Tests
             pos = 0x128;
             Name("mm"); pos += 20; Ints(1); pos += 8;
             data[pos + 1] = 1; data[pos + 2] = 1; pos += 4; Floats(1, 0, 0, 0, 0, 0, 1);
-            Name("root"); pos += 4; Shorts(-1); pos += 2; Floats(2, 0, 0, 0, 0, 0, 1); pos += 88;
+            Name("root"); pos += 4; Shorts(-1); pos += 2; Floats(2, 0, 0, 0, 0, 0, 0.5f); pos += 88;
             Name("child"); pos += 4; Shorts(childParent); pos += 2; Floats(1, 1, 0, 0, 0, 0, 1); pos += 88;
             Name("body"); pos += 32; Ints(2); pos += 8;
             Name("head"); pos += 32; Ints(1); pos += 8;
             Name("base"); pos += 32; Shorts(0, 0, 0, 0, 1); pos += 2; Ints(1); pos += 8;
-            Name("damaged"); pos += 32; Shorts(1, 1, 1, 1, 1); pos += 2; Ints(0); pos += 8;
+            Name("damaged"); pos += 32; Shorts(1, 1, 1, 1, -1); pos += 2; Ints(0); pos += 8;
             Name("rm"); Shorts(1); pos += 2; Floats(0, 0, 0, 1, 0, 0, 1); pos += 16;
             Name("base"); pos += 32; Shorts(1, 1, 1, 1, 0); pos += 2; Ints(0); pos += 8;
             pos += 36; Ints(2); pos += 8;
             pos += 36; Ints(1); pos += 8;
-            Part(4, 1, 2); Part(3, 0, 2);
-            Verts(4); pos += 32; Shorts(0, 1, 2, 3, -1, -1);
+            Part(4, 1, 3); Part(3, 0, 2);
+            Verts(4); pos += 32; Shorts(0, 1, 2, 3, -1, -1, 0, 0, 0);
             Verts(3); Shorts(0, 0, 1, 2, -1, -1);
             Part(3, 0, 1);
             Verts(3); Shorts(0, 1, 2);
@@ -88,7 +96,7 @@ namespace GbxModelConversionLib.Tests
             foreach (Region region in model.Regions)
                 foreach (Region.Permutation p in region.Permutations)
                     for (int k = 0; k < 5; k++)
-                        Assert.Same(model.Geometries[p.GeometryIndexes[k]], p.Geometries[k]);
+                        Assert.Same(p.GeometryIndexes[k] == -1 ? null : model.Geometries[p.GeometryIndexes[k]], p.Geometries[k]);
 
             Geometry.Part part = model.Geometries[0].Parts[0];
             Assert.Equal(1, part.Verts[1].X);
@@ -133,7 +141,7 @@ namespace GbxModelConversionLib.Tests
         public void SaveObjWritesVerticesThenFacesNumberedAcrossParts()
         {
             MemoryStream output = new MemoryStream();
-            Load().SaveObj(output, new int[] { 0 });
+            Load().SaveObj(output, new int[] { 0, -1 });
             string[] lines = Encoding.UTF8.GetString(output.ToArray()).Split(Environment.NewLine);
 
             Assert.Equal(27, lines.Length);
@@ -141,7 +149,7 @@ namespace GbxModelConversionLib.Tests
             Assert.Equal("v 1 0 0", lines[2]);
             Assert.Equal("v 0 0 0", lines[5]);
             Assert.Equal("vt 0.5 0.75", lines[8]);
-            Assert.Equal("vn 0 0.00001 1", lines[21]);
+            Assert.Equal("vn 0 0.00001 0.5", lines[21]);
             Assert.Equal("g object_0", lines[22]);
             Assert.Equal("f 1/1/1 3/3/3 2/2/2", lines[23]);
             Assert.Equal("f 2/2/2 3/3/3 4/4/4", lines[24]);
@@ -154,7 +162,7 @@ namespace GbxModelConversionLib.Tests
             MemoryStream output = new MemoryStream();
             Load().SaveNodesMarkers(output, 0);
 
-            string expected = "2|root|-1|2\t0\t0|0\t0\t0\t1|child|0|3\t1\t0|0\t0\t0\t1|"
+            string expected = "2|root|-1|2\t0\t0|0\t0\t0\t0.5|child|0|3\t1\t0|0\t0\t0\t1|"
                 + "2|rm|1|3\t1\t1|0\t0\t0\t1|mm|1|4\t1\t0|0\t0\t0\t1|";
             Assert.Equal(expected.Replace("|", Environment.NewLine), Encoding.UTF8.GetString(output.ToArray()));
         }
@@ -195,7 +203,7 @@ namespace GbxModelConversionLib.Tests
 
             Assert.Equal(7u, geometry.TotalUncompressedVertsCount());
             Assert.Equal(1u, geometry.TotalCompressedVertsCount());
-            Assert.Equal(4u, geometry.TotalTrianglesCount());
+            Assert.Equal(5u, geometry.TotalTrianglesCount());
             Assert.Equal(8, geometry.TotalIndexesCount());
             Assert.Equal(1, model.Regions[0].TotalMarkersCount());
             Assert.Equal(1u, model.Regions[0].Permutations[0].MarkersCount());
