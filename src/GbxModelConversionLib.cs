@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace GbxModelConversionLib
 {
     public partial class Vertex
@@ -11,7 +13,7 @@ namespace GbxModelConversionLib
         {   
             // Only the normal components go through ExpandPoint; position and texture values are
             // written with the plain invariant-culture ToString().
-            frmString = "vn " + GbxModelConverter.Functions.ExpandPoint(this.I.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.J.ToString(System.Globalization.CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.K.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            frmString = "vn " + GbxModelConverter.Functions.ExpandPoint(this.I.ToString(CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.J.ToString(CultureInfo.InvariantCulture)) + " " + GbxModelConverter.Functions.ExpandPoint(this.K.ToString(CultureInfo.InvariantCulture));
             return frmString;
         }
     }
