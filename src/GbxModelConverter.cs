@@ -741,7 +741,7 @@ namespace GbxModelConversionLib
                 if (num != num.Replace("e", ""))
                 {
                     string[] split = num.Split('e');
-                    return Convert.ToDouble(split[0], CultureInfo.InvariantCulture) * Math.Pow(Convert.ToDouble(10), Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
+                    return Convert.ToDouble(split[0], CultureInfo.InvariantCulture) * Math.Pow(10, Convert.ToDouble(split[1], CultureInfo.InvariantCulture));
                 }
                 else
                     return Convert.ToDouble(num, CultureInfo.InvariantCulture);
@@ -793,8 +793,7 @@ namespace GbxModelConversionLib
             /// </summary>
             public static float FloatEndianFlip(float val)
             {
-                byte[] bytes = new byte[3];
-                bytes = RawSerialize(val);
+                byte[] bytes = RawSerialize(val);
                 Array.Reverse(bytes);
                 val = (float)RawDeserialize(bytes, typeof(float));
                 return val;
@@ -802,22 +801,19 @@ namespace GbxModelConversionLib
 
             public static void WriteSingle(ref byte[] ByteArray, float Value, int Offset)
             {
-                byte[] bytes = new byte[3];
-                bytes = RawSerialize(Value);
+                byte[] bytes = RawSerialize(Value);
                 Array.Reverse(bytes);
                 Array.Copy(bytes, 0, ByteArray, Offset, 4);
             }
             public static void WriteShort(ref byte[] ByteArray, short Value, int Offset)
             {
-                byte[] bytes = new byte[1];
-                bytes = RawSerialize(Value);
+                byte[] bytes = RawSerialize(Value);
                 Array.Reverse(bytes);
                 Array.Copy(bytes, 0, ByteArray, Offset, 2);
             }
             public static void WriteInt(ref byte[] ByteArray, int Value, int Offset)
             {
-                byte[] bytes = new byte[3];
-                bytes = RawSerialize(Value);
+                byte[] bytes = RawSerialize(Value);
                 Array.Reverse(bytes);
                 Array.Copy(bytes, 0, ByteArray, Offset, 4);
             }
