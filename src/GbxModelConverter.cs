@@ -132,8 +132,6 @@ namespace GbxModelConversionLib
                 reader.Seek(8, SeekOrigin.Current);
             }
 
-            position = (int)reader.Position;
-
             //reading marker instances:
             foreach (Marker item in Markers)
             {
@@ -212,7 +210,7 @@ namespace GbxModelConversionLib
             position += (int)totalNodesCount * 156;
 
             //reading regions count:
-            reader.Seek((int)position, SeekOrigin.Begin);
+            reader.Seek(position, SeekOrigin.Begin);
             // Each region record is 76 bytes: a 32-byte name, 32 skipped bytes, the permutation
             // count, then 8 skipped bytes.
             Regions = new Region[CheckCount(totalRegionsCount, 76)];
@@ -306,10 +304,10 @@ namespace GbxModelConversionLib
             }
 
             //read geometries count:
-            reader.Seek((int)position, SeekOrigin.Begin);
+            reader.Seek(position, SeekOrigin.Begin);
             // Each geometry record is 48 bytes: 36 skipped bytes, the part count, then 8 skipped
             // bytes.
-            Geometries = new Geometry[(int)CheckCount(totalGeometriesCount, 48)];
+            Geometries = new Geometry[CheckCount(totalGeometriesCount, 48)];
 
             for (int i = 0; i < totalGeometriesCount; i++)
             {
@@ -371,7 +369,7 @@ namespace GbxModelConversionLib
 
             // Second pass: the reader returns to the end of the geometry records and skips each
             // geometry's part headers to reach its vertex data.
-            reader.Seek((int)position, SeekOrigin.Begin);
+            reader.Seek(position, SeekOrigin.Begin);
 
             //Read verts:
             for (int i = 0; i < totalGeometriesCount; i++)
@@ -418,7 +416,6 @@ namespace GbxModelConversionLib
                         // gives 0.75.
                         part.Verts[i3].V = (float)((part.Verts[i3].V - 0.5) * (-vCompress) + 0.5);
 
-                        position = (int)reader.Position;
                         reader.Seek(12, SeekOrigin.Current);
                     }
 
@@ -487,15 +484,11 @@ namespace GbxModelConversionLib
             //combining model markers:
             foreach (Marker item in Markers)
             {
-                string str;
-
-                str = item.Name;
-
                 foreach (Marker.Instance instance in item.Instances)
                 {
                     MarkersEx[markExCout] = new CombineMarker();
 
-                    MarkersEx[markExCout].Name = str;
+                    MarkersEx[markExCout].Name = item.Name;
 
                     MarkersEx[markExCout].X = instance.X;
                     MarkersEx[markExCout].Y = instance.Y;
